@@ -1,0 +1,4 @@
+using PeltaZa.LPS.Core;
+
+var app = LpsServer.Build(args);
+app.Run();
