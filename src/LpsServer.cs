@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json.Serialization;
 using PeltaZa.LPS.Core.Printing;
 using PeltaZa.LPS.Core.Printing.Jobs;
 using PeltaZa.LPS.Core.Printing.Jobs.Rendering;
@@ -12,6 +13,19 @@ namespace PeltaZa.LPS.Core;
 /// <c>null</c> when <see cref="Outcome"/> is <see cref="StartupOutcome.Started"/>.
 /// </param>
 public sealed record StartupResult(StartupOutcome Outcome, string? Message);
+
+/// <summary>How a start went: a host shows a different message for each.</summary>
+public enum StartupOutcome
+{
+    /// <summary>The server is listening.</summary>
+    Started,
+
+    /// <summary>The port is held by a PeltaZa LPS that is already running.</summary>
+    AlreadyRunning,
+
+    /// <summary>The port is held by something else.</summary>
+    PortUnavailable,
+}
 
 /// <summary>
 /// Builds and runs PeltaZa.LPS - the local HTTP server that exposes this machine's printers.
@@ -44,6 +58,10 @@ public static class LpsServer
         // Bind to loopback only - this service must never be reachable from the LAN.
         var port = builder.Configuration.GetValue<int?>("Lps:Port") ?? DefaultPort;
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+
+        // Enums travel by name ("Network", "Completed") so a web page can read them as they are.
+        builder.Services.ConfigureHttpJsonOptions(options =>
+            options.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 
         // CORS: only loopback origins and the approved web origins (see IsAllowedOrigin) may call
         // this service from a browser.

@@ -32,6 +32,117 @@ internal static partial class CupsInterop
     [LibraryImport(Lib, EntryPoint = "cupsFreeDests", SetLastError = false)]
     private static partial void CupsFreeDests(int numDests, nint dests);
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct CupsJob
+    {
+        public int Id;
+        public nint Dest;
+        public nint Title;
+        public nint User;
+        public nint Format;
+        public int State;
+        public int Size;
+        public int Priority;
+        public long CompletedTime;
+        public long CreationTime;
+        public long ProcessingTime;
+    }
+
+    /// <summary>CUPS_WHICHJOBS_ALL: completed jobs too, for as long as CUPS keeps their history.</summary>
+    private const int WhichJobsAll = -1;
+
+    [LibraryImport(Lib, EntryPoint = "cupsGetPPD", StringMarshalling = StringMarshalling.Utf8, SetLastError = false)]
+    private static partial nint CupsGetPPD(string name);
+
+    [LibraryImport(Lib, EntryPoint = "cupsAddOption", StringMarshalling = StringMarshalling.Utf8, SetLastError = false)]
+    private static partial int CupsAddOption(string name, string value, int numOptions, ref nint options);
+
+    [LibraryImport(Lib, EntryPoint = "cupsFreeOptions", SetLastError = false)]
+    private static partial void CupsFreeOptions(int numOptions, nint options);
+
+    [LibraryImport(Lib, EntryPoint = "cupsPrintFile", StringMarshalling = StringMarshalling.Utf8, SetLastError = false)]
+    private static partial int CupsPrintFile(string name, string filename, string title, int numOptions, nint options);
+
+    [LibraryImport(Lib, EntryPoint = "cupsGetJobs2", StringMarshalling = StringMarshalling.Utf8, SetLastError = false)]
+    private static partial int CupsGetJobs2(nint http, out nint jobs, string name, int myJobs, int whichJobs);
+
+    [LibraryImport(Lib, EntryPoint = "cupsFreeJobs", SetLastError = false)]
+    private static partial void CupsFreeJobs(int numJobs, nint jobs);
+
+    [LibraryImport(Lib, EntryPoint = "cupsLastErrorString", SetLastError = false)]
+    private static partial nint CupsLastErrorString();
+
+    /// <summary>The text of a queue's PPD, or null when it has none (a raw queue, an IPP Everywhere one).</summary>
+    public static string? ReadPpd(string printerName)
+    {
+        var path = Marshal.PtrToStringUTF8(CupsGetPPD(QueueOf(printerName)));
+        if (string.IsNullOrEmpty(path))
+            return null;
+        try
+        {
+            return File.ReadAllText(path);
+        }
+        finally
+        {
+            File.Delete(path); // a copy CUPS made for the caller
+        }
+    }
+
+    /// <summary>
+    /// Hands a document to a queue: raw data goes to the printer untouched, anything else through
+    /// the queue's filters with its copies.
+    /// </summary>
+    /// <returns>The CUPS job id.</returns>
+    public static int Print(string printerName, byte[] document, string title, bool raw, int copies)
+    {
+        var path = Path.GetTempFileName();
+        var options = nint.Zero;
+        var count = 0;
+        try
+        {
+            File.WriteAllBytes(path, document);
+            count = raw
+                ? CupsAddOption("raw", "true", count, ref options)
+                : CupsAddOption("copies", copies.ToString(System.Globalization.CultureInfo.InvariantCulture), count, ref options);
+            var job = CupsPrintFile(QueueOf(printerName), path, title, count, options);
+            if (job == 0)
+                throw new InvalidOperationException(
+                    $"CUPS refused the job for {printerName}: {Marshal.PtrToStringUTF8(CupsLastErrorString())}");
+            return job;
+        }
+        finally
+        {
+            CupsFreeOptions(count, options);
+            File.Delete(path);
+        }
+    }
+
+    /// <returns>The job's IPP state (3 pending to 9 completed), or null when CUPS no longer lists it.</returns>
+    public static int? JobState(string printerName, int jobId)
+    {
+        var count = CupsGetJobs2(nint.Zero, out var jobs, QueueOf(printerName), 0, WhichJobsAll);
+        if (jobs == nint.Zero)
+            return null;
+        try
+        {
+            var size = Marshal.SizeOf<CupsJob>();
+            for (var i = 0; i < count; i++)
+            {
+                var job = Marshal.PtrToStructure<CupsJob>(jobs + (i * size));
+                if (job.Id == jobId)
+                    return job.State;
+            }
+            return null;
+        }
+        finally
+        {
+            CupsFreeJobs(count, jobs);
+        }
+    }
+
+    /// <summary>The queue behind a printer name, which carries "/instance" for a CUPS instance.</summary>
+    private static string QueueOf(string printerName) => printerName.Split('/')[0];
+
     public static IReadOnlyList<CupsDestination> GetDestinations()
     {
         var count = CupsGetDests2(nint.Zero, out var destsPtr);

@@ -1,5 +1,33 @@
 namespace PeltaZa.LPS.Core.Printing;
 
+/// <summary>Where a printer was found, which is also the prefix of its id.</summary>
+public enum PrinterSource
+{
+    /// <summary>A queue of the operating system's spooler.</summary>
+    Os,
+
+    /// <summary>A device plugged in over USB.</summary>
+    Usb,
+
+    /// <summary>A printer reached over the network.</summary>
+    Network,
+}
+
+/// <summary>
+/// One way of finding printers. The registry asks every provider that is supported on this
+/// OS, side by side, and reports a failing one's error instead of failing the whole list.
+/// </summary>
+public interface IPrinterProvider
+{
+    string Name { get; }
+
+    PrinterSource Source { get; }
+
+    bool IsSupported { get; }
+
+    Task<IReadOnlyList<PrinterInfo>> GetPrintersAsync(CancellationToken ct);
+}
+
 public sealed record PrinterInfo
 {
     public required string Name { get; init; }

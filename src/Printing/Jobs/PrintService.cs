@@ -11,6 +11,18 @@ public sealed record PrintSubmission(
     string? Error);
 
 /// <summary>
+///   What became of a submission; the endpoint turns each into its status
+///   code.
+/// </summary>
+public enum PrintSubmissionOutcome
+{
+    Accepted,
+    InvalidRequest,
+    PrinterNotFound,
+    NoTransport,
+}
+
+/// <summary>
 ///   Accepts a ticket and gets it onto a physical printer: check the printer
 ///   is real, pick the transport that can reach it, record the job, return,
 ///   and print behind a per-printer queue whose state the client picks up by
