@@ -11,7 +11,7 @@ namespace PeltaZa.LPS.Core.Printing;
 /// </summary>
 public sealed class UsbPrinterProvider : IPrinterProvider
 {
-    public string Name => "Printers plugged in over USB";
+    public string Name => "usb";
 
     public PrinterSource Source => PrinterSource.Usb;
 

@@ -53,7 +53,7 @@ public class ServerTests
     public async Task Reports_why_it_could_not_start()
     {
         await using var running = await Server.StartAsync();
-        var second = LpsServer.Build([$"--Lps:Port={running.Client.BaseAddress!.Port}", "--Logging:LogLevel:Default=None"]);
+        await using var second = LpsServer.Build([$"--Lps:Port={running.Client.BaseAddress!.Port}", "--Logging:LogLevel:Default=None"]);
         Assert.Equal(StartupOutcome.AlreadyRunning, (await LpsServer.StartAsync(second)).Outcome);
 
         // Something that is not an LPS holds the port and never answers.
@@ -61,7 +61,7 @@ public class ServerTests
         other.Start();
         try
         {
-            var third = LpsServer.Build([$"--Lps:Port={((IPEndPoint)other.LocalEndpoint).Port}", "--Logging:LogLevel:Default=None"]);
+            await using var third = LpsServer.Build([$"--Lps:Port={((IPEndPoint)other.LocalEndpoint).Port}", "--Logging:LogLevel:Default=None"]);
             var result = await LpsServer.StartAsync(third);
             Assert.Equal(StartupOutcome.PortUnavailable, result.Outcome);
             Assert.NotNull(result.Message);
