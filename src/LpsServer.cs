@@ -44,7 +44,7 @@ public static class LpsServer
     /// </summary>
     public static string Version =>
         typeof(LpsServer).Assembly
-                         .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                         .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                          ?.InformationalVersion
                          .Split('+')[0]
         ?? typeof(LpsServer).Assembly.GetName().Version?.ToString()
@@ -90,7 +90,7 @@ public static class LpsServer
 
         // ESC/POS settings, read from "Lps:EscPos".
         builder.Services.AddSingleton(
-            builder.Configuration.GetSection("Lps:EscPos").Get<EscPosSettings>() ?? new EscPosSettings());
+            builder.Configuration.GetSection(EscPosSettings.Section).Get<EscPosSettings>() ?? new EscPosSettings());
 
         // Prints: render PDF pages.
         builder.Services.AddSingleton<IPdfRenderer, PdfRenderer>();

@@ -12,9 +12,9 @@ namespace PeltaZa.LPS.Core.Printing.Jobs;
 /// </summary>
 public sealed class WindowsDriverTransport : IPrintTransport
 {
-    private readonly Rendering.IPdfRenderer _renderer;
+    private readonly IPdfRenderer _renderer;
 
-    public WindowsDriverTransport(Rendering.IPdfRenderer renderer)
+    public WindowsDriverTransport(IPdfRenderer renderer)
     {
         _renderer = renderer;
     }
