@@ -247,7 +247,7 @@ public static class LpsServer
 
         // peltaza.be / peltaza.eu, and their subdomains ("lps.peltaza.be"). Checking ".peltaza.be"
         // for subdomains and without the dot for the apex, together, is what stops a lookalike
-        // such as "notigsoft.be".
+        // such as "notpeltaza.be".
         return secure
                && (host.Equals("peltaza.be", StringComparison.OrdinalIgnoreCase)
                    || host.Equals("peltaza.eu", StringComparison.OrdinalIgnoreCase)
